@@ -40,9 +40,9 @@ namespace TMPro {
  }
  public class TMP_FontAsset : Object {
   // Set by reflection, as BuildFont does.
-#pragma warning disable 649
+#pragma warning disable 169
   private FaceInfo m_FaceInfo;
-#pragma warning restore 649
+#pragma warning restore 169
   public Texture2D atlasTexture;
   public List<Glyph> glyphTable = new List<Glyph>();
   public List<TMP_Character> characterTable = new List<TMP_Character>();
