@@ -11,16 +11,18 @@ using TMPro;
 namespace UnityEngine {
  public class Object {
   internal static readonly List<Object> live = new List<Object>();
+  private bool destroyed;
   public virtual string name { get; set; }
   public Object() { live.Add(this); }
   // As in Unity, a destroyed object tests false.
-  public static implicit operator bool(Object o) { return o is not null && live.Contains(o); }
+  public static implicit operator bool(Object o) { return o is not null && !o.destroyed; }
   public static void Destroy(Object o) {
    if(!o) return;
    if(o is GameObject go) foreach(var c in go.components.ToArray()) Destroy(c);
    if(o is MonoBehaviour b) b.Send("OnDestroy");
    if(o is Component part) part.gameObject.components.Remove(part);
    live.Remove(o);
+   o.destroyed = true;
   }
   // There is one scene and it is never unloaded.
   public static void DontDestroyOnLoad(Object o) {}
