@@ -108,7 +108,7 @@ public sealed class RoundsRU : BaseUnityPlugin {
  void OnDestroy() {
   if(active != this) return;
   active = null;
-  if(patch != null) patch.UnpatchSelf();
+  if(patch != null) patch.UnpatchAll(Id);
   if(pending) Save();
  }
  public void ToggleLanguage() {
