@@ -291,17 +291,17 @@ public sealed class RoundsRU : BaseUnityPlugin {
   typeof(TMP_FontAsset).GetField("m_FaceInfo", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(asset, FontEngine.GetFaceInfo());
   var texture = asset.atlasTexture;
   texture.Resize(1024, 1024, TextureFormat.Alpha8, false);
-  // The first list starts as one rectangle spanning the whole atlas and the second empty; each
+  // The free list starts as one rectangle spanning the whole atlas and the used list empty; each
   // call updates both, so they are shared across the loop.
-  var full = new List<GlyphRect> { new GlyphRect(0, 0, 1023, 1023) };
-  var free = new List<GlyphRect>();
+  var free = new List<GlyphRect> { new GlyphRect(0, 0, 1023, 1023) };
+  var used = new List<GlyphRect>();
   var add = typeof(FontEngine).GetMethod("TryAddGlyphToTexture", BindingFlags.NonPublic | BindingFlags.Static);
   typeof(FontEngine).GetMethod("ResetAtlasTexture", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { texture });
   foreach(char c in letters) {
    uint code = c, index;
    if(!FontEngine.TryGetGlyphIndex(code, out index)) continue;
    // The final slot receives the out Glyph, which reflection writes back into args.
-   var args = new object[] { index, 6, GlyphPackingMode.BestShortSideFit, full, free, GlyphRenderMode.SDFAA, texture, null };
+   var args = new object[] { index, 6, GlyphPackingMode.BestShortSideFit, free, used, GlyphRenderMode.SDFAA, texture, null };
    if(!(bool)add.Invoke(null, args)) continue;
    var glyph = (Glyph)args[7];
    asset.glyphTable.Add(glyph);
