@@ -91,12 +91,10 @@ public sealed class RoundsRU : BaseUnityPlugin {
   var fallbacks = TMP_Settings.fallbackFontAssets;
   bool cyrillic = fallbacks.Exists(f => f && f.HasCharacter('Ё') && f.HasCharacter('щ'));
   if(!cyrillic) {
-   var fonts = Environment.SpecialFolder.Fonts;
    // Falls back to arial.ttf without checking it; BuildFont throws if the face cannot be loaded.
-   string file = File.Exists(Path.Combine(Environment.GetFolderPath(fonts), "calibri.ttf")) ? "calibri.ttf" : "arial.ttf";
+   string file = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "calibri.ttf")) ? "calibri.ttf" : "arial.ttf";
    const string letters = "АБВГДЕЁЖЗИЙКЛМНОПРСТУФХЦЧШЩЪЫЬЭЮЯабвгдеёжзийклмнопрстуфхцчшщъыьэюя—«»…";
-   var font = BuildFont(file, letters);
-   fallbacks.Add(font);
+   fallbacks.Add(BuildFont(file, letters));
   }
   // Texts parsed before the patch existed are marked dirty so they re-parse translated.
   Invalidate(false);
