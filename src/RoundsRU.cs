@@ -248,11 +248,11 @@ public sealed class RoundsRU : BaseUnityPlugin {
     // "PLAYER 2" becomes the translation of "PLAYER" plus " 2".
     value = words[match.Groups[1].Value] + " " + match.Groups[2].Value;
    } else if((match = listLine.Match(trimmed)).Success) {
-    string number = match.Groups[2].Value;
+    string rest = match.Groups[2].Value;
     string translated;
     // The value after the label is translated when it has an entry and otherwise kept, as with a
     // number.
-    value = words[match.Groups[1].Value] + " " + (words.TryGetValue(number, out translated) ? translated : number);
+    value = words[match.Groups[1].Value] + " " + (words.TryGetValue(rest, out translated) ? translated : rest);
    } else if(trimmed.StartsWith("TEAM ", StringComparison.OrdinalIgnoreCase) && words.TryGetValue(trimmed.Substring(5), out value)) {
     value = "КОМАНДА «" + value + "»";
    } else if(trimmed.EndsWith(" TEAM", StringComparison.OrdinalIgnoreCase) && words.TryGetValue(trimmed.Substring(0, trimmed.Length - 5), out value)) {
